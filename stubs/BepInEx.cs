@@ -1,0 +1,45 @@
+// Stand-in for BepInEx, the plug-in loader: its plug-in attributes, base class and log source.
+using System;
+using System.Reflection;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+
+        public string Name { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public BepInDependency(string DependencyGUID) { }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin() => Logger = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
+
+        protected Logging.ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    // Writes each entry as one line on the console.
+    public class ManualLogSource
+    {
+        private readonly string sourceName;
+
+        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
+
+        public void LogWarning(object data) => Log("Warning", data);
+
+        public void LogError(object data) => Log("Error", data);
+
+        private void Log(string level, object data) => Console.WriteLine($"[{level}:{sourceName}] {data}");
+    }
+}
