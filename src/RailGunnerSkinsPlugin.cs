@@ -6,10 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Security;
-using System.Security.Permissions;
 using UnityEngine;
 
 namespace RailGunnerSkins
